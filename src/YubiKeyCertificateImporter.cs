@@ -343,7 +343,7 @@ public sealed class YubiKeyCertificateImporter
             var metadata = piv.GetMetadata(slot);
             // Both an imported key and a key generated on the device count as present. Any other
             // status, or an exception while reading metadata, counts as absent.
-            return metadata.KeyStatus == PivKeyStatus.PrivateKey || metadata.KeyStatus == PivKeyStatus.Generated;
+            return metadata.KeyStatus == PivKeyStatus.Imported || metadata.KeyStatus == PivKeyStatus.Generated;
         }
         catch (Exception ex)
         {
@@ -582,8 +582,8 @@ public sealed class YubiKeyCertificateImporter
                     continue;
                 }
 
-                // touchRequired is true, so authentication may wait for a touch on the device.
-                bool ok = piv.TryAuthenticateManagementKey(keyBytes, touchRequired: true);
+                // Mutual authentication also checks that the device holds the same key.
+                bool ok = piv.TryAuthenticateManagementKey(keyBytes, mutualAuthentication: true);
                 if (!ok)
                 {
                     Error(GetLocalizedString(MgmtKeyIncorrectKey, "Incorrect Management Key."));

@@ -599,7 +599,7 @@ namespace DralaTra
                         continue;
                     }
 
-                    if (!piv.TryAuthenticateManagementKey(managementKeyBytes.AsMemory(), exportMode: true))
+                    if (!piv.TryAuthenticateManagementKey(managementKeyBytes.AsMemory(), mutualAuthentication: true))
                     {
                         Error(GetLocalizedString(MgmtKeyIncorrectKey));
                         if (OnUserMessage is not null)
@@ -1057,7 +1057,7 @@ namespace DralaTra
             // Authenticates again immediately before generation, using the key stored by
             // VerifyManagementKeyAsync.
             if (_managementKey == null) throw new InvalidOperationException("Management key not set.");
-            if (!pivSession.TryAuthenticateManagementKey(_managementKey.AsMemory(), exportMode: true))
+            if (!pivSession.TryAuthenticateManagementKey(_managementKey.AsMemory(), mutualAuthentication: true))
                 throw new ManagementKeyAuthenticationException("Management key authentication failed.");
 
             var genCmd = new GenerateKeyPairCommand(
@@ -1316,7 +1316,7 @@ namespace DralaTra
             /// the same public key. Only SignData goes to the device, so the request's advertised
             /// key always matches the slot key.
             /// </summary>
-            protected override PublicKey BuildPublicKey() => _defaultGenerator.PublicKey;
+            protected override System.Security.Cryptography.X509Certificates.PublicKey BuildPublicKey() => _defaultGenerator.PublicKey;
 
             public override byte[] GetSignatureAlgorithmIdentifier(HashAlgorithmName hashAlgorithm)
                 => _defaultGenerator.GetSignatureAlgorithmIdentifier(hashAlgorithm);
