@@ -274,7 +274,7 @@ public sealed class VirtualCard
         if (!_keys.TryGetValue(slot, out var key))
             return Sw(RefNotFound);
         var request = new CertificateRequest($"CN=YubiKey PIV Attestation {slot:X2}", key.Key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        using var cert = request.Create(_attestationCert, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(20), RandomNumberGenerator.GetBytes(16));
+        using var cert = request.Create(_attestationCert, _attestationCert.NotBefore, _attestationCert.NotAfter, RandomNumberGenerator.GetBytes(16));
         return Respond(cert.RawData);
     }
 
