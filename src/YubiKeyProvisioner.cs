@@ -681,9 +681,9 @@ namespace DralaTra
             try
             {
                 var metadata = piv.GetMetadata(slotNum);
-                // A key in either the Default or NotDefault state counts as present.
-                keyExists = metadata.KeyStatus == PivKeyStatus.Default ||
-                            metadata.KeyStatus == PivKeyStatus.NotDefault;
+                // A slot reports its key's origin: a generated or an imported key counts as present.
+                keyExists = metadata.KeyStatus == PivKeyStatus.Generated ||
+                            metadata.KeyStatus == PivKeyStatus.Imported;
             }
             catch (Exception ex) { Log($"[slot {slotNum:X2}] metadata check failed: {ex.Message}"); }
 
