@@ -85,7 +85,7 @@ public class AppTests
     [AvaloniaFact]
     public void ChoosingALanguageSwitchesEveryTextAndIsUsedOnTheNextStart()
     {
-        var (window, vm, _) = OpenMainWindow(FreshSettings());
+        var (window, vm, _) = OpenMainWindowParts(FreshSettings());
         Assert.Equal(new[] { "en", "pl" }, vm.Languages);
         var english = Texts(window).ToList();
         Assert.Contains("Default key", english);
@@ -110,7 +110,7 @@ public class AppTests
     [AvaloniaFact]
     public async Task HeaderShowsTheVersionAndAClockThatKeepsTime()
     {
-        var (window, vm, _) = OpenMainWindow(FreshSettings());
+        var (window, vm, _) = OpenMainWindowParts(FreshSettings());
         var version = typeof(App).Assembly.GetName().Version!.ToString(3);
         Assert.Contains(Texts(window), t => t.Contains(version));
 
@@ -125,7 +125,7 @@ public class AppTests
     [AvaloniaFact]
     public void DefaultKeyButtonFillsTheFactoryManagementKey()
     {
-        var (window, _, _) = OpenMainWindow(FreshSettings());
+        var (window, _, _) = OpenMainWindowParts(FreshSettings());
         window.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, "Default key")).Command!.Execute(null);
         Dispatcher.UIThread.RunJobs();
         Assert.Contains(window.GetLogicalDescendants().OfType<TextBox>(), t => t.Text == DefaultKey);
@@ -136,7 +136,7 @@ public class AppTests
     {
         var settings = FreshSettings();
         settings.Settings.Language = "pl";
-        var (_, vm, _) = OpenMainWindow(settings);
+        var (_, vm, _) = OpenMainWindowParts(settings);
         vm.HelpCommand.Execute(null);
 
         var dialog = LastOpened<Window>();

@@ -35,10 +35,9 @@ public static class Device
     /// </summary>
     public static T Hooked<T>(T target, List<string> log, Func<string, string?>? answer = null) where T : class
     {
-        dynamic hooks = target;
-        hooks.Localizer = new LocalizationService("en");
         if (target is YubiKeyProvisioner provisioner)
         {
+            provisioner.Localizer = new LocalizationService("en");
             provisioner.OnLog += log.Add;
             provisioner.OnError += log.Add;
             provisioner.OnInput = (prompt, _) => { log.Add("? " + prompt); return Task.FromResult(answer?.Invoke(prompt)); };
@@ -46,6 +45,7 @@ public static class Device
         }
         else if (target is YubiKeyCertificateImporter importer)
         {
+            importer.Localizer = new LocalizationService("en");
             importer.OnLog += log.Add;
             importer.OnError += log.Add;
             importer.OnInput = (prompt, _) => { log.Add("? " + prompt); return Task.FromResult(answer?.Invoke(prompt)); };
@@ -83,7 +83,8 @@ public static class Device
     }
 
     public static X509Certificate2 Sign(CertificateRequest request, X509Certificate2 ca)
-        => request.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(300), RandomNumberGenerator.GetBytes(8));
+        => request.Create(ca.SubjectName, X509SignatureGenerator.CreateForRSA(ca.GetRSAPrivateKey()!, RSASignaturePadding.Pkcs1),
+            DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(300), RandomNumberGenerator.GetBytes(8));
 
     /// <summary>
     /// The configuration lock code the program derives from a serial number.

@@ -24,7 +24,7 @@ public class GenerateTests
     {
         var work = InWorkFolder();
         var zip = Path.Combine(NewFolder(), "anna.zip");
-        var (_, vm, files) = OpenMainWindow(FreshSettings());
+        var (_, vm, files) = OpenMainWindowParts(FreshSettings());
 
         await GenerateThroughWindow(vm, files, zip);
 

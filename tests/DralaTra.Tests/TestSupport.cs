@@ -111,16 +111,18 @@ public static class Helpers
         return provider;
     }
 
+    public record MainWindowParts(MainWindow Window, MainWindowViewModel Vm, Fake Files);
+
     /// <summary>
     /// The main window with its view model, joined as App joins them, with a file dialog double.
     /// </summary>
-    public static (MainWindow Window, MainWindowViewModel Vm, Fake Files) OpenMainWindow(SettingsService settings)
+    public static MainWindowParts OpenMainWindowParts(SettingsService settings)
     {
         var window = new MainWindow();
         var vm = new MainWindowViewModel(new LocalizationService(settings.Settings.Language), settings, new DialogService(window), new FileDialogService(Storage(out var files)));
         window.DataContext = vm;
         window.Show();
-        return (window, vm, files);
+        return new MainWindowParts(window, vm, files);
     }
 
     public static T LastOpened<T>() where T : Window
