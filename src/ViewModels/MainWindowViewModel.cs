@@ -127,10 +127,13 @@ public partial class MainWindowViewModel : ViewModelBase
         importer.OnManagementKeyAccepted += key => ManagementKey = key;
 
         var result = await importer.ImportCertificateAutoSlotAsync(path, PromptForSlotAsync, Pin, ManagementKey);
-        if (result.PrimarySlot is byte primary)
-            AppendLog(Localization.Format("import_slot_result", primary.ToString("X2"), this[result.PrimarySuccess ? "import_ok" : "import_failed"]));
-        if (result.SecondarySlot is byte secondary)
-            AppendLog(Localization.Format("import_slot_result", secondary.ToString("X2"), this[result.SecondarySuccess ? "import_ok" : "import_failed"]));
+        void LogSlot(byte? slot, bool success)
+        {
+            if (slot is byte value)
+                AppendLog(Localization.Format("import_slot_result", value.ToString("X2"), this[success ? "import_ok" : "import_failed"]));
+        }
+        LogSlot(result.PrimarySlot, result.PrimarySuccess);
+        LogSlot(result.SecondarySlot, result.SecondarySuccess);
         if (result.Error is not null)
             AppendLog(this["import_error"] + ": " + result.Error);
     }
