@@ -19,7 +19,8 @@ public sealed class VirtualCard
     private sealed record SlotKey(RSA Key, byte Origin, byte PinPolicy);
 
     private readonly string _pin;
-    private readonly byte[] _managementKey = Convert.FromHexString("010203040506070801020304050607080102030405060708");
+    private static readonly byte[] DefaultManagementKey = Convert.FromHexString("010203040506070801020304050607080102030405060708");
+    private readonly byte[] _managementKey = DefaultManagementKey;
     private readonly Dictionary<byte, SlotKey> _keys = new();
     private readonly Dictionary<int, byte[]> _objects = new();
     private readonly RSA _attestationKey = RSA.Create(2048);
@@ -173,7 +174,7 @@ public sealed class VirtualCard
     {
         if (slot == 0x9B)
         {
-            bool isDefault = _managementKey.SequenceEqual(Convert.FromHexString("010203040506070801020304050607080102030405060708"));
+            bool isDefault = _managementKey.SequenceEqual(DefaultManagementKey);
             return Respond(Concat(Tlv(0x01, new byte[] { 0x0A }), Tlv(0x02, new byte[] { 0x00, 0x01 }), Tlv(0x05, new byte[] { (byte)(isDefault ? 1 : 0) })));
         }
         if (!_keys.TryGetValue(slot, out var key))
