@@ -1249,12 +1249,12 @@ namespace DralaTra
             {
                 StageFilesToTempDirectory(filesToZip, tempFilesDir);
                 CreateZipFromTempDirectory(filesToZip, tempFilesDir, zipFilePath);
+                // Only a written zip lets the generated CSR and attestation files go; a failed zip
+                // leaves them in the working directory so they are not lost.
+                CleanupGeneratedFiles(filesToZip);
             }
             finally
             {
-                // Runs even if staging or zipping throws, so a failed zip still deletes the
-                // generated CSR and attestation files from the working directory.
-                CleanupGeneratedFiles(filesToZip);
                 CleanupTempDirectory(tempFilesDir);
             }
 

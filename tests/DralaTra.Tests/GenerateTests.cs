@@ -114,4 +114,17 @@ public class GenerateTests
         Assert.Contains("Saving the ZIP file was cancelled; the files stay in the working folder.", log);
         Assert.Equal(OutputFiles.Order(), Directory.GetFiles(work).Select(Path.GetFileName).Order());
     }
+
+    [AvaloniaFact]
+    public async Task AZipThatCannotBeWritten_FailsAndLeavesTheFilesInTheWorkingFolder()
+    {
+        var work = InWorkFolder();
+        var log = new List<string>();
+        var zip = Path.Combine(NewFolder(), "missing", "a.zip");
+
+        Assert.Equal(Result.Failure, await Hooked(new YubiKeyProvisioner(), log).RunProvisioningAsync("Anna Nowak", Pin, DefaultKey, true, zip));
+
+        Assert.Contains(log, l => l.StartsWith("Critical error: "));
+        Assert.Equal(OutputFiles.Order(), Directory.GetFiles(work).Select(Path.GetFileName).Order());
+    }
 }
