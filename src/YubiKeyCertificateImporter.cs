@@ -77,9 +77,9 @@ public sealed class YubiKeyCertificateImporter
         {
             // Prompt for the slot if it could not be inferred
             string prompt = GetLocalizedString(ImportSlotErrorKey, "Cannot determine the target slot from the file name. Please enter the slot (e.g., 9A, 9D):");
-            // When the slot is not in the file name, promptForSlot must be supplied. It is
-            // dereferenced without a check.
-            slot = await promptForSlot!(prompt);
+            // Without a promptForSlot the slot stays unknown, which is reported like a cancelled
+            // prompt.
+            slot = promptForSlot is null ? null : await promptForSlot(prompt);
             if (slot == null)
             {
                 Error(prompt);

@@ -145,5 +145,9 @@ public class ImportTests
         Assert.Equal("Cannot determine the target slot from the file name. Enter the slot (9A or 9D):", asked);
         Assert.Equal(asked, result.Error);
         Assert.Null(result.PrimarySlot);
+
+        result = await Hooked(new YubiKeyCertificateImporter(), new List<string>())
+            .ImportCertificateAutoSlotAsync(Path.Combine(NewFolder(), "anna.crt"), null, Pin, DefaultKey);
+        Assert.Equal(asked, result.Error);
     }
 }
