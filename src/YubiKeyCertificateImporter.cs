@@ -114,10 +114,11 @@ public sealed class YubiKeyCertificateImporter
                 if (!result.SecondarySuccess)
                 {
                     string msg = GetLocalizedString(AutoImportSecondCertFailedKey, "Automatic import of the second certificate failed.");
-                    Error(msg);
                     // A failed companion import leaves PrimarySuccess true, so callers must check
-                    // SecondarySuccess and Error separately to notice a partial import.
+                    // SecondarySuccess and Error separately to notice a partial import. The
+                    // specific cause is taken before Error records the generic text.
                     result.Error = _lastErrorMessage ?? msg;
+                    Error(msg);
                 }
                 else
                 {
