@@ -725,7 +725,7 @@ public sealed class YubiKeyCertificateImporter
             }
         }
 
-        // 2) Fallback funcion T.
+        // 2) Fallback function T.
         if (T != null)
         {
             try
@@ -740,7 +740,7 @@ public sealed class YubiKeyCertificateImporter
             }
         }
 
-        // 3) Diccionario en memoria
+        // 3) In-memory dictionary
         if (Translations != null)
         {
             if (!string.IsNullOrWhiteSpace(CurrentLanguage) && Translations.TryGetValue(CurrentLanguage, out var dict) &&
@@ -750,7 +750,7 @@ public sealed class YubiKeyCertificateImporter
                 return eng;
         }
 
-        // 4) Fallback final: texto de respaldo, o la clave entre corchetes si no hay
+        // 4) Final fallback: the fallback text, or the key in brackets if there is none
         return string.IsNullOrWhiteSpace(fallbackIfMissing) ? $"[{key}]" : fallbackIfMissing;
     }
 
