@@ -153,35 +153,35 @@ namespace DralaTra
 
             try
             {
-                // 1) Detect hardware
+                // Detect hardware
                 var yk = DetectYubiKey();
                 if (yk is null)
                     return ProvisioningResult.Failure;
 
-                // 2) Firmware check
+                // Firmware check
                 if (!CheckFirmwareVersion(yk, 5))
                     return ProvisioningResult.Failure;
 
-                // 3) Input validation
+                // Input validation
                 if (!ValidateParameters(userName))
                     return ProvisioningResult.Failure;
 
-                // 4) Verify PIN, management key, and PIV slots
+                // Verify PIN, management key, and PIV slots
                 if (!await VerifyCredentialsAndSlotsAsync(yk, _pin, managementKeyHex, forceOverwrite))
                     return ProvisioningResult.Failure;
 
-                // 6) Configure device
+                // Configure device
                 ConfigureDevice(yk);
 
-                // 7) Re-detect after config (serial should remain the same)
+                // Re-detect after config (serial should remain the same)
                 yk = DetectYubiKey();
                 if (yk is null)
                     return ProvisioningResult.Failure;
 
-                // 8) Generate keys, CSRs, attestation
+                // Generate keys, CSRs, attestation
                 GenerateProvisioningArtifacts(yk, userName);
 
-                // 9) Package output + cleanup
+                // Package output + cleanup
                 await PackageAndCleanupAsync(userName, zipFilePath);
 
                 bool partialSuccess;
@@ -336,7 +336,7 @@ namespace DralaTra
             // 6) Final fallback: show the key itself (helps identify missing resources)
             return $"[{key}]";
         }
-        // ===== Step 1: Detect YubiKey =====
+        // ===== Detect YubiKey =====
         private IYubiKeyDevice? DetectYubiKey()
         {
             var yubikeys = YubiKeyDevice.FindAll().ToList();
@@ -355,7 +355,7 @@ namespace DralaTra
             return yk;
         }
 
-        // ===== Step 2: Check Firmware =====
+        // ===== Check Firmware =====
         private bool CheckFirmwareVersion(IYubiKeyDevice yk, int minMajor)
         {
             // Only the major version is compared, so for example any 5.x firmware passes a minimum
@@ -369,7 +369,7 @@ namespace DralaTra
             return true;
         }
 
-        // ===== Step 3: Verify PIN =====
+        // ===== Verify PIN =====
         private async Task<string?> PromptForPinAsync(string? lastError)
         {
             if (OnInput is null)
@@ -494,7 +494,7 @@ namespace DralaTra
                 }
             }
         }
-        // ===== Step 4: Verify Management Key =====
+        // ===== Verify Management Key =====
         private static string NormalizeHex(string? input)
         {
             if (input == null) return string.Empty;
@@ -651,7 +651,7 @@ namespace DralaTra
             return false;
         }
 
-        // ===== Step 5: Validate input parameters =====
+        // ===== Validate input parameters =====
         private bool ValidateParameters(string userName)
         {
             if (string.IsNullOrWhiteSpace(userName))
@@ -669,7 +669,7 @@ namespace DralaTra
             return true;
         }
 
-        // ===== Step 6: Check & Handle PIV slots =====
+        // ===== Check & Handle PIV slots =====
         private SlotCheckResult CheckSingleSlot(PivSession piv, byte slotNum)
         {
             var certExists = false;
@@ -753,7 +753,7 @@ namespace DralaTra
 
             return false;
         }
-        // ===== Step 7: Configure device =====
+        // ===== Configure device =====
         private bool TryUnlockConfiguration(IYubiKeyDevice yk, byte[] lockCode)
         {
             if (!yk.ConfigurationLocked)
@@ -907,7 +907,7 @@ namespace DralaTra
             string lockHex = hashHex.Substring(3, 32);
             return Enumerable.Range(0, 16).Select(i => Convert.ToByte(lockHex.Substring(i * 2, 2), 16)).ToArray();
         }
-        // ===== Step 8: Generate Keys and CSRs =====
+        // ===== Generate Keys and CSRs =====
         private void GenerateKeysAndCSRs(PivSession piv, string userName)
         {
             Log(GetLocalizedString("generating_keys_csrs"));
@@ -968,7 +968,7 @@ namespace DralaTra
             Log(GetLocalizedString("keygen_csr_complete"));
         }
 
-        // ===== Step 9: Export Attestation =====
+        // ===== Export Attestation =====
         private void ExportAttestationCertificates(PivSession piv, string userName)
         {
             Log(GetLocalizedString("exporting_attestation"));
