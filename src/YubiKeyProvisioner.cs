@@ -696,10 +696,9 @@ namespace DralaTra
             sb.AppendLine(GetLocalizedString("slot_force_user_intro"));
             foreach (var occ in occupiedSlots)
             {
-                var slotHex = occ.slotHex;
                 // The slot purpose is looked up from a key built from the lowercase slot id, for
                 // example "slot_purpose_9a".
-                sb.AppendLine($"- {slotHex}: {GetLocalizedString("slot_purpose_" + slotHex.ToLowerInvariant())}");
+                sb.AppendLine($"- {occ.slotHex}: {GetLocalizedString("slot_purpose_" + occ.slotHex.ToLowerInvariant())}");
             }
             sb.AppendLine();
             sb.AppendLine(GetLocalizedString("slot_force_user_action"));
@@ -749,7 +748,7 @@ namespace DralaTra
             Error(userMessage);
 
             if (OnUserMessage is not null)
-                await OnUserMessage(userMessage, GetLocalizedString("error_title"));
+                await OnUserMessage(userMessage, GetLocalizedString(ErrorTitleKey));
 
             return false;
         }
