@@ -564,9 +564,9 @@ namespace DralaTra
                             await OnUserMessage(GetLocalizedString(MgmtKeyInvalidKey), GetLocalizedString(ErrorTitleKey));
                         return false;
                     }
-                    var inForm = await PromptForManagementKeyAsync();
-                    if (inForm is null) return false;
-                    hex = inForm;
+                    var enteredKey = await PromptForManagementKeyAsync();
+                    if (enteredKey is null) return false;
+                    hex = enteredKey;
                     continue;
                 }
 
@@ -593,9 +593,9 @@ namespace DralaTra
                             Error(GetLocalizedString(MaxMgmtKeyAttemptsKey));
                             return false;
                         }
-                        var inForm2 = await PromptForManagementKeyAsync();
-                        if (inForm2 is null) return false;
-                        hex = inForm2;
+                        var enteredKey = await PromptForManagementKeyAsync();
+                        if (enteredKey is null) return false;
+                        hex = enteredKey;
                         continue;
                     }
 
@@ -610,9 +610,9 @@ namespace DralaTra
                             Error(GetLocalizedString(MaxMgmtKeyAttemptsKey));
                             return false;
                         }
-                        var inForm3 = await PromptForManagementKeyAsync();
-                        if (inForm3 is null) return false;
-                        hex = inForm3;
+                        var enteredKey = await PromptForManagementKeyAsync();
+                        if (enteredKey is null) return false;
+                        hex = enteredKey;
                         continue;
                     }
 
@@ -631,9 +631,9 @@ namespace DralaTra
                     if (OnUserMessage is not null)
                         await OnUserMessage(msg, GetLocalizedString(ErrorTitleKey));
 
-                    var inForm = await PromptForManagementKeyAsync();
-                    if (inForm is null) return false;
-                    hex = inForm;
+                    var enteredKey = await PromptForManagementKeyAsync();
+                    if (enteredKey is null) return false;
+                    hex = enteredKey;
                     attempts++;
                 }
                 catch (Exception exAuth)
